@@ -1,0 +1,10 @@
+namespace LAIR.Core;
+
+public enum LairManagerIRState
+{
+    None,
+    DeviceIRsMissing,
+    UnknownIRs,
+    UpdatedIR,
+    Error
+}

@@ -1,0 +1,12 @@
+using System;
+using System.Text.Json.Serialization;
+
+namespace LAIR.Core.Updater
+{
+	[Serializable]
+	public class UpdateProgress
+	{
+		public UpdateState State;
+		public float Percentage;
+	}
+}

@@ -1,0 +1,9 @@
+namespace LAIR.Updater;
+
+public enum RemoteStatus
+{
+    NotChecked,
+    Checked,
+    Updated,
+    Error
+}

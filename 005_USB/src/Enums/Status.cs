@@ -1,0 +1,15 @@
+namespace USB.Core.Enums
+{
+    public enum Status : int
+    {
+        USBRPC_STATUS_SUCCESS = 0x0000,
+        USBRPCSTATUS_UXUPDATE_FINALIZE_FAILED = 0x1005,
+        USBRPCSTATUS_UXUPDATE_VERIFY_FAILED = 0x1006,
+
+        USBRPC_STATUS_INVALID_PROTOCOL = 0xFFFE,
+
+        USBRPC_STATUS_UNKNOWN_ERROR = 0xFFFF,
+        USBRPC_STATUS_NODEVICE = -1,
+    }
+
+}

@@ -1,0 +1,7 @@
+namespace USB.Core;
+
+[Serializable]
+public class UsbException : Exception
+{
+    public UsbException(string message) : base(message) { }
+}
