@@ -64,6 +64,7 @@ public static class ConfigManager
                 // Current Config File is out of date and needs to be migrated
                 Log.Warning("[CM] Configuration file version mismatch. Expected: {Expected}, Found: {Found}", "0.1.0", json["Version"]!.ToString());
                 ConfigVersionHistory.MigrateConfig(json);
+                configData = FileManager.LoadStringFile(Constants.FILE_LOCATION_CONFIG);
             }
 
             // It is up-to-date, and can be loaded as normal

@@ -16,6 +16,6 @@ public class FirmwareVersion
     public string MD5_Checksum { get; set; } = string.Empty;
     
     [JsonConverter(typeof(IronHeartFoundryTypeJsonConvertor))]
-    public IronHeartFoundryType IRF_Version { get; set; } = IronHeartFoundryType.Unknown;
+    public IronHeartFoundryType IRF_Version { get; set; } = IronHeartFoundryType.UNKNOWN;
     public bool IsCodecAKM { get; set; }
 }

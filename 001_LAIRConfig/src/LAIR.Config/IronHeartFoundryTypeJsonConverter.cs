@@ -8,15 +8,15 @@ public class IronHeartFoundryTypeJsonConvertor : JsonConverter
     {
         if (reader.Value is not string foundryValue)
         {
-            return IronHeartFoundryType.Unknown;
+            return IronHeartFoundryType.UNKNOWN;
         }
 
         return foundryValue.ToUpper() switch
         {
-            "60-112" => IronHeartFoundryType.V112,
-            "120-212" => IronHeartFoundryType.V212,
-            "120H" => IronHeartFoundryType.H210,
-            _ => IronHeartFoundryType.Unknown,
+            "60-112" => IronHeartFoundryType.IRF60,
+            "120-212" => IronHeartFoundryType.IRF120,
+            "120H" => IronHeartFoundryType.IRF120H,
+            _ => IronHeartFoundryType.UNKNOWN,
         };
     }
 
@@ -34,9 +34,9 @@ public class IronHeartFoundryTypeJsonConvertor : JsonConverter
         }
         string? jsonValue = foundryType switch
         {
-            IronHeartFoundryType.V112 => "60-112",
-            IronHeartFoundryType.V212 => "120-212",
-            IronHeartFoundryType.H210 => "120H",
+            IronHeartFoundryType.IRF60 => "60-112",
+            IronHeartFoundryType.IRF120 => "120-212",
+            IronHeartFoundryType.IRF120H => "120H",
             _ => "UNKNOWN"
         };
         writer.WriteValue(jsonValue);

@@ -101,7 +101,7 @@ namespace LAIR.Core
 
 			IsConnected = true;
 
-			if (CurrentDevice.GetVersion() <= new(0,0))
+			if (CurrentDevice.GetVersion() <= new Version(0,0))
 			{
 				IsOldFirmwareConnected = true;
 				OnOldFirmwareConnected?.Invoke();

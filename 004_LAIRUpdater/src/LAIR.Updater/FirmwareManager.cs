@@ -227,7 +227,7 @@ namespace LAIR.Updater
 
         private static bool VerifyRemoteFirmwareFile(FirmwareVersion version)
         {
-            if (version.Type == LairDeviceType.Invalid)
+            if (version.Type == LairDeviceType.UNKNOWN)
             {
                 return false;
             }

@@ -175,7 +175,7 @@ namespace LAIR.Updater
                 {
                     if (VerifyRemoteIRVersion(remoteVersion))
                     {
-                        if (remoteVersion.Type == LairDeviceType.Unknown)
+                        if (remoteVersion.Type == LairDeviceType.UNKNOWN)
                         {
                             _latestAvailableRemoteVersions.Add(remoteVersion);
                         }

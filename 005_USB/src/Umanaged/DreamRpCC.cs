@@ -8,7 +8,7 @@ namespace USB.Core.Umanaged
         private const string LibraryFile = "DreamRpc.Wrapper";
 
         [DllImport(LibraryFile, EntryPoint = "GetDreamRpcInterface")]
-        public static extern IntPtr GetDreamRpcInterface([MarshalAs(UnmanagedType.U4)] UInt32 rpcVersion);
+        public static extern IntPtr GetDreamRpcInterface([MarshalAs(UnmanagedType.U4)] UInt32 frameSize);
 
         [DllImport(LibraryFile, EntryPoint = "EnumerateCompatibleDevices")]
         public static extern IntPtr EnumerateCompatibleDevices(IntPtr dreamRpc, [MarshalAs(UnmanagedType.U2)] UInt16 VendorID = 0xFFFF, [MarshalAs(UnmanagedType.U2)] UInt16 ProductFsID = 0xFFFF);

@@ -155,6 +155,7 @@ public class LairFactory
         var irFeature = new IRFeature(service, 2);
         var eqFeature = new EQFeature(service, 8, 2);
         var irfFeature = new IronHeartFoundryFeature(service);
+        irfFeature.GetIronHeartType();
 
         device.AddFeature(irFeature);
         device.AddFeature(eqFeature);

@@ -110,7 +110,7 @@ namespace LAIR.Core.Services
 
         public void ClearDeviceIds()
         {
-            _usbMonitor.SetConnectedDevice();
+            _usbMonitor.SetConnectedDevice(null, null);
         }
 
         public void ForceDisconnectDevice()

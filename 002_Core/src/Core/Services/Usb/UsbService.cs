@@ -79,7 +79,7 @@ namespace LAIR.Core.Services.Usb
             {
                 var status = MessageStatus.Success;
                 var reply = _usbManager.GetReplyStatus();
-                if (reply != Status.RPC_RESP_OK)
+                if (reply != Status.USBRPC_STATUS_SUCCESS)
                 {
                     ErrorManager.Report($"[USB] Invalid RPC response {reply}");
                     status = MessageStatus.InvalidReply;
