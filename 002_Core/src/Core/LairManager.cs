@@ -121,6 +121,11 @@ namespace LAIR.Core
 		public void ConnectDemoDevice()
 		{
 			Log.Information("[LM] Creating Demo Device");
+			DemoCommunicationService demo = new();
+			demo.ConnectToDevice(0);
+			CurrentDevice = LairFactory.CreateDevice(demo);
+			IsConnected = true;
+			OnConnectionChange?.Invoke(IsConnected);
 		}
 
 		protected void DeviceDisconnected()
