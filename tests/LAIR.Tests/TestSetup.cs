@@ -49,7 +49,7 @@ public class TestSetup : ILogEventSink
     {
         var result = new TaskCompletionSource<T>();
         start(result.SetResult);
-        Assert.True(result.Task.Wait(TimeSpan.FromSeconds(30)), "No result in time");
+        Assert.True(result.Task.Wait(TimeSpan.FromSeconds(30)), "No result in time; the log:\n" + string.Join("\n", Messages.TakeLast(10)));
         return result.Task.Result;
     }
 }

@@ -83,6 +83,7 @@ namespace LAIR.Updater
 
         private static void CheckLocalFirmware()
         {
+            _latestAvailableLocalVersions = new List<FirmwareVersion>();
             var invalidVersions = new List<FirmwareVersion>();
             foreach (var v in ConfigManager.CurrentConfig.FirmwareVersions)
             {
