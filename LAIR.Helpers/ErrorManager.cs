@@ -17,11 +17,11 @@ public static class ErrorManager
 {
     public static void Report(string message) => Report(message, ErrorSeverity.Normal);
 
-    public static void Report(string message, ErrorSeverity severity) => Log.Write(GetLevel(severity), "[EM] {Message}", message);
+    public static void Report(string message, ErrorSeverity severity) => Log.Write(GetLevel(severity), "[EM] {Message:l}", message);
 
     public static void Report(Exception exception, string message, ErrorSeverity severity)
     {
-        Log.Write(GetLevel(severity), exception, "[EM] {Message}", message);
+        Log.Write(GetLevel(severity), exception, "[EM] {Message:l}", message);
     }
 
     private static LogEventLevel GetLevel(ErrorSeverity severity) => severity switch
