@@ -11,7 +11,7 @@ using USB.Core.Devices;
 namespace LAIR.Core.Services;
 
 /// <summary>
-/// The demo device's communication, kept in memory: what is set is kept, and every reply is computed from it.
+/// The demo device's communication, kept in memory: the settings sent are kept, and every reply is computed from them.
 /// </summary>
 public class DemoCommunicationService : ICommunicationService
 {
@@ -19,7 +19,6 @@ public class DemoCommunicationService : ICommunicationService
     private const int FlashRangeSize = 0x8000;
 
     private readonly Dictionary<string, short[]> _state = [];
-    private readonly Dictionary<string, byte[]> _flash = [];
     private readonly List<DeviceFlashRange> _ranges = [];
     private bool _isConnected;
 
@@ -102,7 +101,8 @@ public class DemoCommunicationService : ICommunicationService
 
     public List<DeviceFlashRange> GetFlashRanges() => _ranges;
 
-    public void StartFlashWrite(DeviceFlashRange range, byte[] data) => _flash[range.Description] = data[..];
+    // The demo device keeps no flash contents: nothing reads them back
+    public void StartFlashWrite(DeviceFlashRange range, byte[] data) { }
 
     public void StartFirmwareUpdate(string filePath, Action<IProgramUpdateInfo> progreesUpdate)
     {
@@ -115,7 +115,6 @@ public class DemoCommunicationService : ICommunicationService
             info.ProgressAmount = (float)written / data.Length;
             progreesUpdate(info);
         }
-        _flash[_ranges[0].Description] = data;
         info.BytesProgrammed = data.Length;
         info.ProgressAmount = 100;
         progreesUpdate(info);
