@@ -145,10 +145,7 @@ void *EnumerateCompatibleDevices(void *dreamRpc, uint16_t vendorID, uint16_t pro
     int count = 0;
     struct dirent *entry;
     while ((entry = readdir(dir)) && count < 256) {
-        char value[32];
-        if (entry->d_name[0] == '.') continue;
-        read_attribute(entry->d_name, "idVendor", value, sizeof value);
-        if (value[0]) names[count++] = strdup(entry->d_name);
+        if (entry->d_name[0] != '.') names[count++] = strdup(entry->d_name);
     }
     closedir(dir);
     qsort(names, (size_t)count, sizeof *names, compare_names);
@@ -156,7 +153,7 @@ void *EnumerateCompatibleDevices(void *dreamRpc, uint16_t vendorID, uint16_t pro
     for (int i = 0; i < count; i++) {
         unsigned vid = read_hex(names[i], "idVendor"), pid = read_hex(names[i], "idProduct");
         bool compatible = vendorID == 0xFFFF ? vid == LAIR_VENDOR : vid == vendorID;
-        if (compatible && (productID == 0xFFFF || pid == productID) && e->count < MAX_DEVICES) {
+        if (vid && compatible && (productID == 0xFFFF || pid == productID) && e->count < MAX_DEVICES) {
             Device *d = find_or_add_device(names[i]);
             if (d) e->devices[e->count++] = d;
         }

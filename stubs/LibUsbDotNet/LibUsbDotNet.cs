@@ -31,7 +31,7 @@ namespace LibUsbDotNet.LibUsb
 {
     public class UsbContext : IDisposable
     {
-        public const string SysfsDevices = "/sys/bus/usb/devices";
+        private const string SysfsDevices = "/sys/bus/usb/devices";
 
         public UsbDeviceCollection List()
         {
