@@ -17,6 +17,7 @@ namespace LAIR.Updater
         private static RemoteStatus _remoteStatus = RemoteStatus.NotChecked;
         public static void CheckForUpdates(Action<bool> taskResult)
         {
+            _latestAvailableRemoteVersions = new List<FirmwareVersion>();
             Task.Run(async () =>
             {
                 CheckLocalFirmware();

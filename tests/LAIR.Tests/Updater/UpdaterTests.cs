@@ -26,6 +26,10 @@ public class UpdaterTests
         Assert.Equal((IronHeartFoundryType.IRF120H, true), (versions.Single(v => v.Type == LairDeviceType.IRF).IRF_Version, versions.Single(v => v.Type == LairDeviceType.IMM).IsCodecAKM));
         Assert.All(versions, v => Assert.True(File.Exists(Path.Combine(Constants.FILE_LOCATION_SYSTEM_FIRMWARE, v.FileName))));
 
+        // A new check offers nothing that is already downloaded
+        Assert.True(Await<bool>(FirmwareManager.CheckForUpdates));
+        Assert.False(FirmwareManager.IsRemoteUpdateAvailable());
+
         // A local file whose checksum no longer matches is dropped at the next check
         string ltq = Path.Combine(Constants.FILE_LOCATION_SYSTEM_FIRMWARE, "LTQ-1.6.bin");
         File.AppendAllText(ltq, "changed");
