@@ -29,9 +29,9 @@ public static class FileManager
     public static void ReplaceSystemIRs(string zipPath)
     {
         string folder = Constants.FILE_LOCATION_SYSTEM_IR;
+        using ZipArchive zip = ZipFile.OpenRead(zipPath);
         foreach (var file in GetFilesInFolder(folder, ".lair")) File.Delete(file);
 
-        using ZipArchive zip = ZipFile.OpenRead(zipPath);
         foreach (var entry in zip.Entries.Where(e => e.Name.EndsWith(".lair")))
         {
             entry.ExtractToFile(Path.Combine(folder, entry.Name), true);

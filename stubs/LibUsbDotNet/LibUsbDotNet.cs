@@ -32,9 +32,11 @@ namespace LibUsbDotNet.LibUsb
     public class UsbContext : IDisposable
     {
         private const string SysfsDevices = "/sys/bus/usb/devices";
+        private bool _disposed;
 
         public UsbDeviceCollection List()
         {
+            ObjectDisposedException.ThrowIf(_disposed, this);
             var devices = new List<IUsbDevice>();
             if (Directory.Exists(SysfsDevices))
             {
@@ -47,11 +49,12 @@ namespace LibUsbDotNet.LibUsb
             return new UsbDeviceCollection(devices);
         }
 
-        public void Dispose() { }
+        public void Dispose() => _disposed = true;
     }
 
-    public class UsbDeviceCollection(List<IUsbDevice> devices) : IEnumerable<IUsbDevice>
+    public class UsbDeviceCollection(List<IUsbDevice> devices) : IEnumerable<IUsbDevice>, IDisposable
     {
+        public void Dispose() => devices.ForEach(device => device.Close());
         public int Count => devices.Count;
         public IEnumerator<IUsbDevice> GetEnumerator() => devices.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();

@@ -106,7 +106,7 @@ public static class ConfigVersionHistory
         ConfigFile newConfig = new ConfigFile();
         
         if (originalVersion < V0_0_3.Version) V0_0_3.Migrate(newConfig, config);
-        if (newConfig.Version < V0_1_0.Version) V0_1_0.Migrate(newConfig, config); // This is the latest stable config
+        if (originalVersion != V0_1_0.Version) V0_1_0.Migrate(newConfig, config); // This is the latest stable config
         
         string? json = newConfig.ToJson();
         if (json != null) FileManager.SaveStringFile(json, Constants.FILE_LOCATION_CONFIG);

@@ -143,12 +143,12 @@ namespace LAIR.Core
 			if (CurrentDevice == null)
 				return;
 
-			_connectionService.ForceDisconnectDevice();
-
 			CurrentDevice?.Disconnect();
+
+			_connectionService.ForceDisconnectDevice();
 			
 			AvailableDevices.Clear();
-			DeviceDisconnected();
+			if (CurrentDevice != null) DeviceDisconnected();
 		}
 
 		public void DeviceSettingsReset()

@@ -48,12 +48,13 @@ namespace LAIR.Updater
         {
             Task.Run(async () =>
             {
-                bool allSuccess = false;
+                bool allSuccess = true;
                 var downloadedVersions = new List<FirmwareVersion>();
                 foreach (var remoteVersion in _latestAvailableRemoteVersions)
                 {
-                    allSuccess = await DownloadAndProcessFirmware(remoteVersion);
-                    if (allSuccess)
+                    bool success = await DownloadAndProcessFirmware(remoteVersion);
+                    allSuccess &= success;
+                    if (success)
                     {
                         downloadedVersions.Add(remoteVersion);
                     }
@@ -70,7 +71,7 @@ namespace LAIR.Updater
                     if (existing is not null)
                     {
                         _latestAvailableLocalVersions.Remove(existing);
-                        RemoveFirmwareFromConfig(existing); // remove old file(s) from disk
+                        if (existing.FileName != v.FileName) RemoveFirmwareFromConfig(existing); // remove old file(s) from disk
                     }
                     _latestAvailableLocalVersions.Add(v);
                 }
@@ -193,11 +194,11 @@ namespace LAIR.Updater
             if (_latestAvailableLocalVersions.Count == 0)
             {
                 // available and no local versions, set all remotes
-                _latestAvailableRemoteVersions = _availableRemoteVersions;
+                _latestAvailableRemoteVersions = _availableRemoteVersions.DistinctBy(v => (v.Type, v.IsCodecAKM, v.IRF_Version)).ToList();
                 return;
             }
             // check for newer versions
-            foreach (var remoteVersion in _availableRemoteVersions)
+            foreach (var remoteVersion in _availableRemoteVersions.DistinctBy(v => (v.Type, v.IsCodecAKM, v.IRF_Version)))
             {
                 var match = _latestAvailableLocalVersions.FirstOrDefault(v =>
                     v.Type == remoteVersion.Type &&

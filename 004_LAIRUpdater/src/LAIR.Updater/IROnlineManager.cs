@@ -58,6 +58,7 @@ namespace LAIR.Updater
                 // Save config
                 ConfigManager.CurrentConfig.IrVersions = _latestAvailableLocalVersions;
                 ConfigManager.SaveAndOverwriteConfig();
+                _remoteStatus = RemoteStatus.Updated;
                 taskResult?.Invoke(returnValue);
             });
 
@@ -166,7 +167,7 @@ namespace LAIR.Updater
             {
                 return;
             }
-            foreach (var remoteVersion in _availableRemoteVersions)
+            foreach (var remoteVersion in _availableRemoteVersions.DistinctBy(v => v.Type))
             {
                 // Check for latest local version
                 var localIrVersion = _latestAvailableLocalVersions.FirstOrDefault(v => v.Type == remoteVersion.Type);
@@ -192,7 +193,7 @@ namespace LAIR.Updater
         {
             ConfigManager.CurrentConfig.IrVersions.Remove(v);
             // Also remove the IR file from the system if it exists
-            string localFilePath = Path.Combine(Constants.FILE_LOCATION_SYSTEM_FIRMWARE, v.FileName);
+            string localFilePath = Path.Combine(Constants.FILE_LOCATION_SYSTEM_TEMP, v.FileName);
             if (File.Exists(localFilePath))
             {
                 try

@@ -112,8 +112,9 @@ namespace USB.Core.Devices
                         {
                             throw new Exception($"rNum {rFlen} is not equal to transferWordSize {rNum}");
                         }
+                        Array.Clear(arrayTemp, readSize, arrayTemp.Length - readSize);
 
-                        ProgressState = (float)(k - rStart) / (float)(rEndT - rStart);
+                        ProgressState = 100f * (k - rStart) / (rEndT - rStart);
                         rfNum = (rCnt + (fragWordSize - 1)) / fragWordSize;
                         if (!RangeInfo.ProgramBlock(arrayTempPtr, fragWordSize, rfNum))
                         {
@@ -200,6 +201,7 @@ namespace USB.Core.Devices
 
                         int copyNum = (int)rCnt << 1;
                         Buffer.BlockCopy(dataArray, (int)( ((int)k - (int)rStart) << 1 ), arrayTemp, 0, copyNum);
+                        Array.Clear(arrayTemp, copyNum, arrayTemp.Length - copyNum);
 
                         ProgressState = (float)(k - rStart) / (float)(rEndT - rStart);
                         rfNum = (rCnt + (fragWordSize - 1)) / fragWordSize;

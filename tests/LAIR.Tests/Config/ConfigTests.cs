@@ -51,5 +51,10 @@ public class ConfigTests
         Assert.False(SavedConfig().ContainsKey("LocalFirmwareLTQVersion"));
         ConfigManager.SaveAndOverwriteConfig();
         Assert.Equal("0.1.0", (string)SavedConfig()["Version"]!);
+
+        // A version between the steps keeps its settings too
+        File.WriteAllText(Constants.FILE_LOCATION_CONFIG, """{ "Version": "0.0.5", "Language": "French", "DeviceIDs": [20834] }""");
+        ConfigManager.Initialise();
+        Assert.Equal((new Version(0, 1, 0), "French", 20834), (ConfigManager.CurrentConfig.Version, ConfigManager.CurrentConfig.Language, ConfigManager.CurrentConfig.DeviceIDs.Single()));
     }
 }

@@ -2,6 +2,7 @@ using LAIR.Core;
 using LAIR.Core.Device;
 using LAIR.Core.EQ;
 using LAIR.Core.Updater;
+using USB.Core;
 using Xunit;
 using static LAIR.Tests.TestSetup;
 
@@ -29,6 +30,15 @@ public class DeviceTests
 
         Assert.Equal(["Loudpedal LTQ", "DB-EAST PRE", "IronHeart Foundry 120H", "LFR", "Loudpedal IMM AKM"], _manager.AvailableDevices.Select(d => d.Product));
         Assert.Equal([20833, 20836, 20840, 20832, 20834], _manager.AvailableDevices.Select(d => (int)d.ProductID));
+
+        // A monitor disposed while it waits stops, and a later one still finds the devices
+        var disposed = new UsbMonitor(Common.USB_VENDOR_ID, [(ushort)LairDeviceType.LTQ]);
+        disposed.StartMonitor();
+        disposed.Dispose();
+        var monitor = new UsbMonitor(Common.USB_VENDOR_ID, [(ushort)LairDeviceType.LTQ]);
+        monitor.StartMonitor();
+        WaitFor(() => monitor.GetValidDevices().Count == 1);
+        monitor.Dispose();
     }
 
     [Fact]
@@ -123,6 +133,10 @@ public class DeviceTests
         Assert.Contains(Messages.ToList(), m => m.Contains("Bytes Programmed 2916"));
         Assert.Null(ir.GetIrInfoAtPosition(2));
         Assert.True(float.IsNaN(ir.GetGainAtPosition(2)));
+
+        // An empty slot takes no gain
+        ir.SetGainAtPosition(0, 1f);
+        Assert.True(float.IsNaN(ir.GetGainAtPosition(0)));
     }
 
     [Fact]
@@ -184,6 +198,12 @@ public class DeviceTests
         new UsbFirmwareUpdater(_manager).BeginUpdate("/no/such/firmware.bin", p => { lock (states) states.Add(p.State); });
         WaitFor(() => states.Contains(UpdateState.UpdateFailed));
         Assert.DoesNotContain(UpdateState.Updating, states);
+
+        // With no device the update fails instead of waiting for a transfer
+        _manager.TryDeviceDisconnect();
+        states.Clear();
+        new UsbFirmwareUpdater(_manager).BeginUpdate(firmware, p => { lock (states) states.Add(p.State); });
+        WaitFor(() => states.Contains(UpdateState.UpdateFailed));
     }
 
     [Fact]

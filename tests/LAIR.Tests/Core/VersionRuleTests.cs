@@ -42,7 +42,7 @@ public class VersionRuleTests
     {
         Assert.Equal(LairDeviceType.LTQ, LairDevice.GetDeviceTypeFromFileString("LTQ-1.6.bin"));
         Assert.Equal(LairDeviceType.DBEASTPRE, LairDevice.GetDeviceTypeFromFileString("DBEASTPRE-0.5.bin"));
-        Assert.Equal(LairDeviceType.UNKNOWN, LairDevice.GetDeviceTypeFromFileString("other.bin"));
+        Assert.Null(LairDevice.GetDeviceTypeFromFileString("other.bin"));
 
         Assert.Equal("FENTARO-LTQ", LairDevice.GetDeviceString(LairDeviceType.LTQ));
         Assert.Equal("DB-EAST-PRE", LairDevice.GetDeviceString(LairDeviceType.DBEASTPRE));

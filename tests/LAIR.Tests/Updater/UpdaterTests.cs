@@ -3,6 +3,7 @@ using LAIR.Core.Device;
 using LAIR.Core.IR;
 using LAIR.Helpers;
 using LAIR.Updater;
+using System.Security.Cryptography;
 using Xunit;
 using static LAIR.Tests.TestSetup;
 
@@ -36,6 +37,16 @@ public class UpdaterTests
         Assert.True(Await<bool>(FirmwareManager.CheckForUpdates));
         Assert.False(File.Exists(ltq));
         Assert.DoesNotContain(ConfigManager.CurrentConfig.FirmwareVersions, v => v.Type == LairDeviceType.LTQ);
+        Assert.True(Await<bool>(FirmwareManager.StartFirmwareDownload));
+        Assert.Equal("LTQ-1.6.bin", ConfigManager.CurrentConfig.FirmwareVersions.Single(v => v.Type == LairDeviceType.LTQ).FileName);
+
+        // The same version with another checksum is downloaded again under the installed file's name
+        File.WriteAllText(ltq, "earlier build");
+        ConfigManager.CurrentConfig.FirmwareVersions.Single(v => v.Type == LairDeviceType.LTQ).MD5_Checksum = Convert.ToHexString(MD5.HashData(File.ReadAllBytes(ltq)));
+        Assert.True(Await<bool>(FirmwareManager.CheckForUpdates));
+        Assert.True(FirmwareManager.IsRemoteUpdateAvailable());
+        Assert.True(Await<bool>(FirmwareManager.StartFirmwareDownload));
+        Assert.True(File.Exists(ltq));
     }
 
     [Fact]

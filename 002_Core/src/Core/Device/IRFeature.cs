@@ -127,6 +127,7 @@ public class IRFeature : ILairFeature
     public void SetGainAtPosition(int irPosition, float gain)
     {
         if (irPosition >= IrCount) return;
+        if (_deviceIRs[irPosition].Ir == null) return;
 
         _deviceIRs[irPosition].Ir.gain_short = IrDescriptor.GainFloatToShort(gain);
 

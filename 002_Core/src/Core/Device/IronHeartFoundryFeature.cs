@@ -8,7 +8,7 @@ public class IronHeartFoundryFeature(ICommunicationService usb) : ILairFeature
 {
     protected ICommunicationService _usb = usb;
 
-    public IronHeartFoundryType FoundryType { get; protected set; }
+    public IronHeartFoundryType FoundryType { get; protected set; } = IronHeartFoundryType.UNKNOWN;
 
     public void GetIronHeartType()
     {

@@ -130,7 +130,7 @@ public class LairDevice : ILairDevice
 
     public static LairDeviceType? GetDeviceTypeFromFileString(string fileName)
     {
-        return Enum.GetValues<LairDeviceType>().LastOrDefault(type => fileName.Contains(type.ToString()));
+        return Enum.GetValues<LairDeviceType>().Cast<LairDeviceType?>().LastOrDefault(type => fileName.Contains(type.ToString()));
     }
 
     public virtual void ResetSettings()

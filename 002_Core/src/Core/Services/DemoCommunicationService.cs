@@ -112,7 +112,7 @@ public class DemoCommunicationService : ICommunicationService
         {
             info.CurrentAddress = written >> 1;
             info.BytesProgrammed = written;
-            info.ProgressAmount = (float)written / data.Length;
+            info.ProgressAmount = 100f * written / data.Length;
             progreesUpdate(info);
         }
         info.BytesProgrammed = data.Length;

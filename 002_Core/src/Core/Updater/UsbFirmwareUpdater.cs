@@ -110,8 +110,11 @@ namespace LAIR.Core.Updater
 		{
 			_device?.StartFirmwareUpdate(filePath, ProgressUpdate);
 			
+			int taskTimeoutCount = 0;
 			while (_currentProgress.Percentage <= 99)
 			{
+				if (++taskTimeoutCount > 50)
+					throw new TimeoutException("Timeout whilst waiting for the firmware transfer");
 				await Task.Delay(100);
 			}
 		}
@@ -167,7 +170,10 @@ namespace LAIR.Core.Updater
 			} while (taskTimeoutCount < taskTimeoutThreshold);
 			
 			if (taskTimeoutCount >= taskTimeoutThreshold)
+			{
+				IsRebooting?.Invoke(false);
 				throw new TimeoutException("Timeout whilst waiting for reboot");
+			}
 		}
 		
 		void ProgressUpdate(LairUpdateProgressInfo updateInfo)

@@ -16,7 +16,7 @@ public enum UsbProtocol {
 	PatchNameGet = 0x43,
 	IrSend = 0x52,
 	IrName = 0x62,
-	IrNameGet = 0x62,
+	IrNameGet = 0x63,
 }
 
 public enum UsbMessageStatus : int {

@@ -32,7 +32,7 @@ public class UsbMonitor : IDisposable
     private List<string[]> _deviceStrings = new List<string[]>();
     private int _lastDeviceCount = 0;
 
-    private static readonly UsbContext _context = new UsbContext();
+    private readonly UsbContext _context = new UsbContext();
     private ushort? _connectedPID = null;
     private int? _connectedVID = null;
 
@@ -70,6 +70,8 @@ public class UsbMonitor : IDisposable
         while (!_stopMonitor)
         {
             await Task.Delay(_pollTimeInMS);
+            if (_stopMonitor) break;
+            dev?.Dispose();
             dev = _context.List();
 
             if (dev.Count != _lastDeviceCount)

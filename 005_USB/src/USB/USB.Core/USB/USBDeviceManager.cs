@@ -228,6 +228,7 @@ public sealed class USBDeviceManager : IDisposable
 
             // Enumerate ranges and add to list.
             int numRanges = _programmer.GetNumRanges();
+            _rangeInfos.ForEach(ri => ri.Release());
             _rangeInfos.Clear();
             for (int i = 0; i < numRanges; i++)
             {
@@ -319,6 +320,7 @@ public sealed class USBDeviceManager : IDisposable
 
     public void Dispose()
     {
+        CleanUpAllocations();
         GC.SuppressFinalize(this);
     }
 
@@ -366,10 +368,10 @@ public sealed class USBDeviceManager : IDisposable
                 return;
             }
 
-            RangeInfo? flashToWriteTo = _rangeInfos.Where(x => x.Description == flashRange.Description).FirstOrDefault();
+            RangeInfo? flashToWriteTo = _rangeInfos.Where(x => x.Description == flashRange?.Description).FirstOrDefault();
             if (flashToWriteTo == null)
             {
-                throw new UsbException($"Cannot find flash range with description {flashRange.Description}.");
+                throw new UsbException($"Cannot find flash range with description {flashRange?.Description}.");
             }
 
             // Start update
