@@ -144,6 +144,7 @@ namespace LAIR.Updater
                 // reset to latest remote version
                 _availableRemoteVersions = remoteVersions.Where(VerifyRemoteFirmwareFile)
                     .OrderByDescending(v => v.Version)
+                    .DistinctBy(v => (v.Type, v.IsCodecAKM, v.IRF_Version))
                     .ToList();
 
                 _remoteStatus = RemoteStatus.Checked;
@@ -194,11 +195,11 @@ namespace LAIR.Updater
             if (_latestAvailableLocalVersions.Count == 0)
             {
                 // available and no local versions, set all remotes
-                _latestAvailableRemoteVersions = _availableRemoteVersions.DistinctBy(v => (v.Type, v.IsCodecAKM, v.IRF_Version)).ToList();
+                _latestAvailableRemoteVersions = _availableRemoteVersions;
                 return;
             }
             // check for newer versions
-            foreach (var remoteVersion in _availableRemoteVersions.DistinctBy(v => (v.Type, v.IsCodecAKM, v.IRF_Version)))
+            foreach (var remoteVersion in _availableRemoteVersions)
             {
                 var match = _latestAvailableLocalVersions.FirstOrDefault(v =>
                     v.Type == remoteVersion.Type &&

@@ -143,6 +143,7 @@ namespace LAIR.Updater
                 // reset to latest remote version
                 _availableRemoteVersions = remoteVersions.Where(VerifyRemoteIRVersion)
                     .OrderByDescending(v => v.Version)
+                    .DistinctBy(v => v.Type)
                     .ToList();
 
                 _remoteStatus = RemoteStatus.Checked;
@@ -167,7 +168,7 @@ namespace LAIR.Updater
             {
                 return;
             }
-            foreach (var remoteVersion in _availableRemoteVersions.DistinctBy(v => v.Type))
+            foreach (var remoteVersion in _availableRemoteVersions)
             {
                 // Check for latest local version
                 var localIrVersion = _latestAvailableLocalVersions.FirstOrDefault(v => v.Type == remoteVersion.Type);
