@@ -1,6 +1,6 @@
 /*
- * Stand-in for the native Dream RPC library "DreamRpc.Wrapper" that USB.Core calls (005_USB/src/Umanaged/DreamRpCC.cs).
- * It has exactly the entry points that DreamRpCC.cs declares. It enumerates the LAIR USB devices that sysfs shows
+ * Stand-in for the native Dream RPC library "DreamRpc.Wrapper" that USB.Core calls (USB.Core/Umanaged/DreamRpcC.cs).
+ * It has exactly the entry points that DreamRpcC.cs declares. It enumerates the LAIR USB devices that sysfs shows
  * (on a machine without them, the ones that umockdev adds from stubs/devices.umockdev) and answers for each device
  * itself: the state of each device lives as long as the process, and every reply is computed from what was set or
  * from the device's description (bcdDevice is the firmware version, idProduct the device type; a product name that
