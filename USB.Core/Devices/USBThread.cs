@@ -61,7 +61,7 @@ namespace USB.Core.Devices
 
             UInt32 k = RangeInfo.RangeStart;
             UInt32 fragWordSize = (UInt32)RangeInfo.GetFragWordSize();
-            UInt32 FragByteSize = (UInt32)fragWordSize << 1;
+            UInt32 FragByteSize = fragWordSize << 1;
             UInt32 rStart = k;
             UInt32 rEnd = RangeInfo.RangeEnd;
             UInt32 NumFragsPerMTU = 131072 / FragByteSize;
@@ -77,12 +77,12 @@ namespace USB.Core.Devices
             if (rEnde > rEnd)
                 rEnde = rEnd;
 
-            rNum = (UInt32)(FragByteSize * NumFragsPerMTU) >> 1;
+            rNum = (FragByteSize * NumFragsPerMTU) >> 1;
 
             while ((10 * rNum) > dataLen && NumFragsPerMTU > 4) //Are we going to transfer 10 parts, or 10% of file size.
             {
                 NumFragsPerMTU >>= 1;
-                rNum = (UInt32)(FragByteSize * NumFragsPerMTU) >> 1;
+                rNum = (FragByteSize * NumFragsPerMTU) >> 1;
             }
 
             byte[] arrayTemp = new byte[rNum << 1];
@@ -118,7 +118,7 @@ namespace USB.Core.Devices
                         rfNum = (rCnt + (fragWordSize - 1)) / fragWordSize;
                         if (!RangeInfo.ProgramBlock(arrayTempPtr, fragWordSize, rfNum))
                         {
-                            Serilog.Log.Information("No program block.");
+                            Log.Information("No program block.");
                             break;
                         }
 
@@ -163,7 +163,7 @@ namespace USB.Core.Devices
 
             UInt32 k = RangeInfo.RangeStart;
             UInt32 fragWordSize = (UInt32)RangeInfo.GetFragWordSize();
-            UInt32 FragByteSize = (UInt32)fragWordSize << 1;
+            UInt32 FragByteSize = fragWordSize << 1;
             UInt32 rStart = k;
             UInt32 rEnd = RangeInfo.RangeEnd;
             UInt32 NumFragsPerMTU = 131072 / FragByteSize;
@@ -176,7 +176,7 @@ namespace USB.Core.Devices
             if (rEnde > rEnd)
                 rEnde = rEnd;
 
-            rNum = (UInt32)(FragByteSize * NumFragsPerMTU) >> 1;
+            rNum = (FragByteSize * NumFragsPerMTU) >> 1;
 
             byte[] arrayTemp = new byte[rNum << 1];
             GCHandle arrayTempGCH = GCHandle.Alloc(arrayTemp, GCHandleType.Pinned);
@@ -200,14 +200,14 @@ namespace USB.Core.Devices
                             rCnt = rNum;
 
                         int copyNum = (int)rCnt << 1;
-                        Buffer.BlockCopy(dataArray, (int)( ((int)k - (int)rStart) << 1 ), arrayTemp, 0, copyNum);
+                        Buffer.BlockCopy(dataArray, ((int)k - (int)rStart) << 1, arrayTemp, 0, copyNum);
                         Array.Clear(arrayTemp, copyNum, arrayTemp.Length - copyNum);
 
                         ProgressState = (float)(k - rStart) / (float)(rEndT - rStart);
                         rfNum = (rCnt + (fragWordSize - 1)) / fragWordSize;
                         if (!RangeInfo.ProgramBlock(arrayTempPtr, fragWordSize, rfNum))
                         {
-                            Serilog.Log.Information("No program block.");
+                            Log.Information("No program block.");
                             break;
                         }
 
