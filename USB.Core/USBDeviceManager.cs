@@ -20,7 +20,7 @@ public sealed class USBDeviceManager : IDisposable
     public bool IsConnected;
     public UsbDeviceInfo? CurrentDevice;
 
-    private USB.Core.Devices.USBThread _uThread;
+    private USBThread _uThread;
     private DreamProgrammer? _programmer;
     private UsbDevice? _uDevice;
     private readonly object _lock = new();
@@ -280,8 +280,7 @@ public sealed class USBDeviceManager : IDisposable
         List<DeviceFlashRange>? ret = new();
         foreach (RangeInfo? ri in _rangeInfos)
         {
-            DeviceFlashRange? range = new(ri);
-            ret.Add(range);
+            ret.Add(new(ri));
         }
 
         return ret;
