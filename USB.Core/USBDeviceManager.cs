@@ -379,7 +379,7 @@ public sealed class USBDeviceManager : IDisposable
         }
     }
 
-    public bool SendProctocol(int ProtocolRpc)
+    public bool SendProtocol(int ProtocolRpc)
     {
         lock (_lock)
         {
@@ -388,7 +388,7 @@ public sealed class USBDeviceManager : IDisposable
         }
     }
 
-    public bool SendProctocol(int ProtocolRpc, short[] param)
+    public bool SendProtocol(int ProtocolRpc, short[] param)
     {
         lock (_lock)
         {

@@ -41,7 +41,7 @@ public class UsbMonitor : IDisposable
     private bool _isRunning = false;
     ushort _vendorId;
     ushort[] _productId;
-    private UsbDeviceCollection dev;
+    private UsbDeviceCollection? _deviceCollection;
 
     public event Action<bool>? OnDeviceChanged;
 
@@ -71,14 +71,14 @@ public class UsbMonitor : IDisposable
         {
             await Task.Delay(_pollTimeInMS);
             if (_stopMonitor) break;
-            dev?.Dispose();
-            dev = _context.List();
+            _deviceCollection?.Dispose();
+            _deviceCollection = _context.List();
 
-            if (dev.Count != _lastDeviceCount)
+            if (_deviceCollection.Count != _lastDeviceCount)
             {
-                _lastDeviceCount = dev.Count;
+                _lastDeviceCount = _deviceCollection.Count;
 
-                CheckForValidDevices(dev);
+                CheckForValidDevices(_deviceCollection);
             }
         }
     }

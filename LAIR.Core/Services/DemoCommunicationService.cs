@@ -104,7 +104,7 @@ public class DemoCommunicationService : ICommunicationService
     // The demo device keeps no flash contents: nothing reads them back
     public void StartFlashWrite(DeviceFlashRange range, byte[] data) { }
 
-    public void StartFirmwareUpdate(string filePath, Action<IProgramUpdateInfo> progreesUpdate)
+    public void StartFirmwareUpdate(string filePath, Action<IProgramUpdateInfo> progressUpdate)
     {
         byte[] data = File.ReadAllBytes(filePath);
         ProgramUpdateInfo info = new();
@@ -113,10 +113,10 @@ public class DemoCommunicationService : ICommunicationService
             info.CurrentAddress = written >> 1;
             info.BytesProgrammed = written;
             info.ProgressAmount = 100f * written / data.Length;
-            progreesUpdate(info);
+            progressUpdate(info);
         }
         info.BytesProgrammed = data.Length;
         info.ProgressAmount = 100;
-        progreesUpdate(info);
+        progressUpdate(info);
     }
 }

@@ -23,5 +23,5 @@ public interface ICommunicationService
 
     public List<DeviceFlashRange> GetFlashRanges();
     public void StartFlashWrite(DeviceFlashRange range, byte[] data);
-    public void StartFirmwareUpdate(string filePath, System.Action<IProgramUpdateInfo> progreesUpdate);
+    public void StartFirmwareUpdate(string filePath, System.Action<IProgramUpdateInfo> progressUpdate);
 }

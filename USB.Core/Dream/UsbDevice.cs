@@ -15,10 +15,10 @@ internal class UsbDevice : DreamRpcReferencedInstance
     public UsbDevice(IntPtr handle)
         : base(handle)
     {
-        UpdateInfomation();
+        UpdateInformation();
     }
 
-    public void UpdateInfomation()
+    public void UpdateInformation()
     {
         if (_handle == IntPtr.Zero)
         {

@@ -44,5 +44,5 @@ public interface IUsbService {
 	UsbMessageStatus GetMessageStatus();
 	UsbMessageStatus GetReply(short[] reply);
 	void StartFlashWrite(DeviceFlashRange range, byte[] data);
-	void StartFirmwareUpdate(string filePath, Action<IProgramUpdateInfo> progreesUpdate);
+	void StartFirmwareUpdate(string filePath, Action<IProgramUpdateInfo> progressUpdate);
 }

@@ -96,7 +96,7 @@ namespace LAIR.Core.Services.Usb
 
             lock (_lock)
             {
-                _usbManager.SendProctocol((int)protocol);
+                _usbManager.SendProtocol((int)protocol);
                 return GetMessageStatus();
             }
         }
@@ -108,7 +108,7 @@ namespace LAIR.Core.Services.Usb
 
             lock (_lock)
             {
-                _usbManager.SendProctocol((int)protocol, param);
+                _usbManager.SendProtocol((int)protocol, param);
                 return GetMessageStatus();
             }
         }
@@ -120,7 +120,7 @@ namespace LAIR.Core.Services.Usb
 
             lock (_lock)
             {
-                _usbManager.SendProctocol((int)protocol);
+                _usbManager.SendProtocol((int)protocol);
                 return GetReply(reply);
             }
         }
@@ -132,7 +132,7 @@ namespace LAIR.Core.Services.Usb
 
             lock (_lock)
             {
-                _usbManager.SendProctocol((int)protocol, param);
+                _usbManager.SendProtocol((int)protocol, param);
                 return GetReply(reply);
             }
         }
@@ -169,12 +169,12 @@ namespace LAIR.Core.Services.Usb
             return _usbManager.GetRanges();
         }
 
-        public void StartFirmwareUpdate(string filePath, Action<IProgramUpdateInfo> progreesUpdate)
+        public void StartFirmwareUpdate(string filePath, Action<IProgramUpdateInfo> progressUpdate)
         {
             if (!_isConnected)
                 return;
             
-            _usbManager.StartFirmwareUpdate(filePath, progreesUpdate);
+            _usbManager.StartFirmwareUpdate(filePath, progressUpdate);
         }
 
         public void StartFlashWrite(DeviceFlashRange range, byte[] data)
