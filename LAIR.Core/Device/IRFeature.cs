@@ -33,8 +33,7 @@ public class IRFeature : ILairFeature
 
         for (int i = 0; i < numIr; i++)
         {
-            DeviceIR temp = new DeviceIR { Position = i };
-            _deviceIRs.Add(temp);
+            _deviceIRs.Add(new DeviceIR { Position = i });
         }
 
         GetAllIRs();

@@ -40,7 +40,7 @@ public class LairFactory
     {
         var device = new LairDevice(service);
         var irFeature = new IRFeature(service, 4);
-        var eqFeature = new EQFeature(service, 8, 4);
+        var eqFeature = new EQFeature(service, Common.EQ_MAXBANDS, 4);
 
         device.AddFeature(irFeature);
         device.AddFeature(eqFeature);
@@ -55,7 +55,7 @@ public class LairFactory
         if (device.GetVersion() == new Version()) return device;
 
         var irFeature = new IRFeature(service, 2);
-        var eqFeature = new EQFeature(service, 8, 2);
+        var eqFeature = new EQFeature(service, Common.EQ_MAXBANDS, 2);
         var boostFeature = new BoostIndependenceFeature(service);
 
         device.AddFeature(irFeature);
@@ -72,7 +72,7 @@ public class LairFactory
         if (device.GetVersion() == new Version()) return device;
 
         var irFeature = new IRFeature(service, 2);
-        var eqFeature = new EQFeature(service, 8, 2);
+        var eqFeature = new EQFeature(service, Common.EQ_MAXBANDS, 2);
 
         device.AddFeature(irFeature);
         device.AddFeature(eqFeature);
@@ -87,7 +87,7 @@ public class LairFactory
         if (device.GetVersion() == new Version()) return device;
 
         var irFeature = new IRFeature(service, 2);
-        var eqFeature = new EQFeature(service, 8, 2);
+        var eqFeature = new EQFeature(service, Common.EQ_MAXBANDS, 2);
         var postFeature = new PostEQFeature(service);
 
         device.AddFeature(irFeature);
@@ -153,7 +153,7 @@ public class LairFactory
         if (device.GetVersion() == new Version()) return device;
 
         var irFeature = new IRFeature(service, 2);
-        var eqFeature = new EQFeature(service, 8, 2);
+        var eqFeature = new EQFeature(service, Common.EQ_MAXBANDS, 2);
         var irfFeature = new IronHeartFoundryFeature(service);
         irfFeature.GetIronHeartType();
 

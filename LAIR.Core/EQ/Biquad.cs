@@ -20,7 +20,7 @@ namespace LAIR.Core.EQ
     public class Biquad
     {
         public static float INVERSE_ROOTTWO = 1 / MathF.Sqrt(2);
-        public static int SAMPLE_RATE = 48000;
+        public static int SAMPLE_RATE = Common.SAMPLE_RATE;
         public static int BIQUAD_ORDER = 2;
         public BiQuadCoefficiants Coeffs;
 
@@ -253,14 +253,13 @@ namespace LAIR.Core.EQ
         */
         private void MakePeak(float frequency, float q, float gain)
         {
-            float Q = q;
             double peakGain = Math.Pow(10, gain / 40f);
             double w0 = 2 * Math.PI * frequency / SAMPLE_RATE;
             double sinw0 = Math.Sin(w0);
             double cosw0 = -2 * Math.Cos(w0); // not sure where the -ve came from here, but it fixed the issue
 
-            double alphaGain = sinw0 / (2 * Q) * peakGain;
-            double alphaDiv = sinw0 / (2 * Q) / peakGain;
+            double alphaGain = sinw0 / (2 * q) * peakGain;
+            double alphaDiv = sinw0 / (2 * q) / peakGain;
 
             double b0 = 1 + alphaGain;
             double b1 = cosw0;

@@ -53,9 +53,7 @@ public class EqBand
         data[0] = (short)(band.Enabled ? 1 : 0);
         data[1] = (short)band.Type;
 
-        short[] temp = [];
-
-        temp = Common.ConvertFloatToDwordFloat(band.Gain);
+        short[] temp = Common.ConvertFloatToDwordFloat(band.Gain);
         data[2] = temp[0];
         data[3] = temp[1];
 

@@ -51,7 +51,7 @@ namespace LAIR.Core.IR
         {
             Data = data;
             
-            if (data.Length != 972 * 3)
+            if (data.Length != Common.IR_MAXSAMPLES * 3)
                 throw new Exception("Incorrect IR data length for IR FILE.");
             
             _name = fileName;
