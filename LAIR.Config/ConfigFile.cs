@@ -25,7 +25,7 @@ public class ConfigFile
     /// Version of this configuration file, used to determine if the configuration file is up-to-date.
     /// </summary>
     [JsonConverter(typeof(VersionConverter))]
-    public Version Version { get; set; } = new Version("0.1.0");
+    public Version Version { get; set; } = ConfigVersionHistory.V0_1_0.Version;
     
     /// <summary>
     /// The language that LAIR is currently in, set to the default language on first run.

@@ -59,10 +59,10 @@ public static class ConfigManager
                 Log.Warning("[CM] Configuration file is missing 'Version' property. Creating new config.");
                 return null;
             }
-            if (!json["Version"]!.ToString().Equals("0.1.0"))
+            if (!json["Version"]!.ToString().Equals(ConfigVersionHistory.V0_1_0.Version.ToString()))
             {
                 // Current Config File is out of date and needs to be migrated
-                Log.Warning("[CM] Configuration file version mismatch. Expected: {Expected}, Found: {Found}", "0.1.0", json["Version"]!.ToString());
+                Log.Warning("[CM] Configuration file version mismatch. Expected: {Expected}, Found: {Found}", ConfigVersionHistory.V0_1_0.Version, json["Version"]!.ToString());
                 ConfigVersionHistory.MigrateConfig(json);
                 configData = FileManager.LoadStringFile(Constants.FILE_LOCATION_CONFIG);
             }
