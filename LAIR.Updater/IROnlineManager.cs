@@ -104,7 +104,7 @@ namespace LAIR.Updater
             List<IRVersion> latestAvailableVersions = new();
             foreach (var v in ConfigManager.CurrentConfig.IrVersions)
             {
-                if (!VerifyLocalIRVerisons(v))
+                if (!VerifyLocalIRVersions(v))
                 {
                     removeLocalVersions.Add(v);
                     continue;
@@ -230,7 +230,7 @@ namespace LAIR.Updater
         private static bool VerifyLocalIRZipVersions(IRVersion version)
         {
             // check if the file exists and is valid
-            string? localFilePath = Path.Combine(Path.Combine(Constants.FILE_LOCATION_SYSTEM_TEMP, version.FileName));
+            string localFilePath = Path.Combine(Constants.FILE_LOCATION_SYSTEM_TEMP, version.FileName);
             if (!VerifyRemoteIRVersion(version))
             {
                 return false;
@@ -250,7 +250,7 @@ namespace LAIR.Updater
             }
             return true;
         }
-        private static bool VerifyLocalIRVerisons(IRVersion version)
+        private static bool VerifyLocalIRVersions(IRVersion version)
         {
             foreach (var irName in version.IRNames)
             {

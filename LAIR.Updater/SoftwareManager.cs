@@ -170,7 +170,6 @@ public static class SoftwareManager
             if (SystemInfo.IsWindows())
             {
                 string workingDir = Path.GetDirectoryName(localpath) ?? "";
-                string fileName = Path.GetFileName(localpath);
 
                 var psi = new ProcessStartInfo
                 {
