@@ -20,9 +20,9 @@ public class EqBand
 
     public static EqBand ParseFromData(short[] dataArray)
     {
-        int numBytes = 8;
+        int numWords = 8;
 
-        if (dataArray.Length != numBytes)
+        if (dataArray.Length != numWords)
         {
             return null;
         }

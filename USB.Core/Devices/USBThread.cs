@@ -203,7 +203,7 @@ namespace USB.Core.Devices
                         Buffer.BlockCopy(dataArray, ((int)k - (int)rStart) << 1, arrayTemp, 0, copyNum);
                         Array.Clear(arrayTemp, copyNum, arrayTemp.Length - copyNum);
 
-                        ProgressState = (float)(k - rStart) / (float)(rEndT - rStart);
+                        ProgressState = (float)(k - rStart) / (rEndT - rStart);
                         rfNum = (rCnt + (fragWordSize - 1)) / fragWordSize;
                         if (!RangeInfo.ProgramBlock(arrayTempPtr, fragWordSize, rfNum))
                         {
